@@ -1,0 +1,559 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Net;
+using System.Text;
+using HtmlAgilityPack;
+
+namespace JalroVan.Web
+{
+    /// <summary>
+    /// Wraps one form node and the inputs found in the elements after it. Query is built once at
+    /// construction, so later Mark calls change the node attributes but not the collected values.
+    /// </summary>
+    public class WebForm
+    {
+        private readonly HttpBrowser browser;
+        private readonly IEnumerable<HtmlNode> childNodes;
+        private readonly HtmlNode node;
+
+        private readonly NameValueCollection query;
+        private readonly Uri url;
+
+        internal WebForm(HtmlNode node, HttpBrowser browser, Uri url)
+        {
+            this.node = node;
+            this.url = url;
+            this.browser = browser;
+            // Fields are read from the form's following siblings, not its descendants, so inputs
+            // of any later form on the page are gathered too.
+            var nodeCollection = node.SelectNodes("following-sibling::*");
+            if (nodeCollection != null)
+            {
+                var nodeList = new List<HtmlNode>();
+                foreach (var htmlNode in nodeCollection)
+                {
+                    nodeList.AddRange(HtmlUtilities.GetChildNodes(htmlNode));
+                }
+                childNodes = nodeList;
+            }
+            else
+            {
+                childNodes = new List<HtmlNode>();
+            }
+            // Must run after childNodes is set, since CreateQuery walks that list.
+            query = CreateQuery();
+        }
+
+        public Uri Action
+        {
+            get
+            {
+                try
+                {
+                    if (node.Attributes["action"] != null)
+                    {
+                        var action = WebUtility.HtmlDecode(node.Attributes["action"].Value);
+                        // Any "//" counts as absolute, including a scheme-relative "//host/path",
+                        // which makes new Uri throw and the getter return null.
+                        if (action.Contains("//"))
+                        {
+                            return new Uri(action);
+                        }
+                        if (action.StartsWith("/", StringComparison.Ordinal))
+                        {
+                            return new Uri(url.Scheme + "://" + url.Authority + action);
+                        }
+                        // Relative action keeps the directory of the current path: for "/a/b.html"
+                        // and "c.php" this yields "/a/c.php". The query string of the page is
+                        // dropped.
+                        return
+                            new Uri(url.Scheme + "://" + url.Authority +
+                                    url.AbsolutePath.Substring(0, url.AbsolutePath.LastIndexOf('/') + 1) + action);
+                    }
+                    // With no action attribute the browser's current Url is the target.
+                    return browser.Url;
+                }
+                catch (UriFormatException)
+                {
+                    // A malformed action gives null rather than an exception; the submit methods
+                    // pass that on unchecked.
+                    return null;
+                }
+            }
+        }
+
+        public WebFormEncodingType EncodingType
+        {
+            get
+            {
+                if (node.Attributes["enctype"] != null)
+                {
+                    // Only an exact, case-insensitive "multipart/form-data" selects multipart;
+                    // every other value is sent as an ordinary encoded form.
+                    if (node.Attributes["enctype"].Value.Equals("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+                        return WebFormEncodingType.Multipart;
+                    else
+                        return WebFormEncodingType.Application;
+                }
+                else
+                {
+                    return WebFormEncodingType.Application;
+                }
+            }
+        }
+
+        public string Id
+        {
+            get
+            {
+                if (node.Attributes["id"] != null)
+                {
+                    return node.Attributes["id"].Value;
+                }
+                return null;
+            }
+        }
+
+        public WebFormMethod Method
+        {
+            get
+            {
+                if (node.Attributes["method"] != null)
+                {
+                    // Anything except "post" falls back to Get.
+                    if (node.Attributes["method"].Value.Equals("post", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return WebFormMethod.Post;
+                    }
+                    else
+                    {
+                        return WebFormMethod.Get;
+                    }
+                }
+                else
+                {
+                    return WebFormMethod.Get;
+                }
+            }
+        }
+
+        public string Name
+        {
+            get
+            {
+                if (node.Attributes["name"] != null)
+                {
+                    return node.Attributes["name"].Value;
+                }
+                return null;
+            }
+        }
+
+        public NameValueCollection Query
+        {
+            get { return query; }
+        }
+
+        /// <summary>
+        /// Position counts only checkbox inputs, from zero. Returns true only when a box at that
+        /// position was found.
+        /// </summary>
+        public bool MarkCheckBox(int checkBoxPosition)
+        {
+            var j = 0;
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    if (attr1 != null && attr1.Value == "checkbox")
+                    {
+                        if (j == checkBoxPosition)
+                        {
+                            htmlNode.SetAttributeValue("checked", "checked");
+                            return true;
+                        }
+                        else if (j > checkBoxPosition)
+                        {
+                            // Unreachable in practice, because j stops growing once it equals the
+                            // position.
+                            break;
+                        }
+                        j++;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Marks the first checkbox whose name matches exactly; later duplicates are left alone.
+        /// </summary>
+        public bool MarkCheckBox(string checkBoxName)
+        {
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["name"];
+                    if (attr1 != null && attr1.Value == "checkbox" && attr2 != null && attr2.Value == checkBoxName)
+                    {
+                        htmlNode.SetAttributeValue("checked", "checked");
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Groups are counted each time the radio name changes, so a name that reappears after
+        /// another group counts as a new group. Clears every button in the group, then checks the
+        /// one at the position. Always returns false, even on a match.
+        /// </summary>
+        public bool MarkRadioButton(int radioButtonGroupPosition, int radioButtonPosition)
+        {
+            var i = -1;
+            var j = 0;
+            string groupName = null;
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["name"];
+                    if (attr2 != null && attr1 != null && attr1.Value == "radio")
+                    {
+                        if (groupName != attr2.Value)
+                        {
+                            i++;
+                            groupName = attr2.Value;
+                        }
+                        if (i == radioButtonGroupPosition)
+                        {
+                            htmlNode.Attributes.Remove("checked");
+                            if (j == radioButtonPosition)
+                            {
+                                htmlNode.SetAttributeValue("checked", "checked");
+                            }
+                            j++;
+                        }
+                        else if (i > radioButtonGroupPosition)
+                        {
+                            break;
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Type here is compared case-insensitively, unlike the other overloads. A null value
+        /// matches buttons with no value attribute. Always returns false.
+        /// </summary>
+        public bool MarkRadioButton(int radioButtonGroupPosition, string radioButtonValue)
+        {
+            var i = -1;
+            string groupName = null;
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["name"];
+                    var attr3 = htmlNode.Attributes["value"];
+                    if (attr2 != null && attr1 != null && attr1.Value.Equals("radio", StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (groupName != attr2.Value)
+                        {
+                            i++;
+                            groupName = attr2.Value;
+                        }
+                        if (i == radioButtonGroupPosition)
+                        {
+                            htmlNode.Attributes.Remove("checked");
+                            if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
+                            {
+                                htmlNode.SetAttributeValue("checked", "checked");
+                            }
+                        }
+                        else if (i > radioButtonGroupPosition)
+                        {
+                            break;
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Affects every radio with this name anywhere in the list. A position out of range leaves
+        /// the whole group unchecked. Always returns false.
+        /// </summary>
+        public bool MarkRadioButton(string radioButtonName, int radioButtonPosition)
+        {
+            var j = 0;
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["name"];
+                    if (attr2 != null && attr1 != null && attr1.Value == "radio" && attr2.Value == radioButtonName)
+                    {
+                        htmlNode.Attributes.Remove("checked");
+                        if (j == radioButtonPosition)
+                        {
+                            htmlNode.SetAttributeValue("checked", "checked");
+                        }
+                        j++;
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Clears all buttons of the name and checks each one whose value matches, so duplicates
+        /// end up checked together. Always returns false.
+        /// </summary>
+        public bool MarkRadioButton(string radioButtonName, string radioButtonValue)
+        {
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["name"];
+                    var attr3 = htmlNode.Attributes["value"];
+                    if (attr2 != null && attr1 != null && attr1.Value == "radio" && attr2.Value == radioButtonName)
+                    {
+                        htmlNode.Attributes.Remove("checked");
+                        if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
+                        {
+                            htmlNode.SetAttributeValue("checked", "checked");
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Sends the first named submit button, as a browser would on a plain submit.
+        /// </summary>
+        public void Submit()
+        {
+            Submit(0);
+        }
+
+        /// <summary>
+        /// Selects by the button's value attribute, not its name. Every matching button is added,
+        /// and the form is sent even when none matches.
+        /// </summary>
+        public void Submit(string buttonName)
+        {
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["value"];
+                    var attr3 = htmlNode.Attributes["name"];
+                    var value = string.Empty;
+                    if (attr2 != null)
+                    {
+                        value = attr2.Value;
+                    }
+                    if (attr1 != null && attr3 != null && !string.IsNullOrEmpty(attr3.Value) && attr1.Value == "submit" && value == buttonName)
+                    {
+                        // Only reached when buttonName is empty; a button with no value is then
+                        // sent as "Submit".
+                        if (string.IsNullOrEmpty(value))
+                        {
+                            value = "Submit";
+                        }
+                        query.Add(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
+                    }
+                }
+            }
+            SubmitToBrowser();
+        }
+
+        /// <summary>
+        /// Counts only submit inputs that have a non-empty name. A position past the last one sends
+        /// the form without any button.
+        /// </summary>
+        public void Submit(int buttonPosition)
+        {
+            var i = 0;
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["value"];
+                    var attr3 = htmlNode.Attributes["name"];
+                    var value = string.Empty;
+                    if (attr2 != null)
+                    {
+                        value = attr2.Value;
+                    }
+                    if (attr1 != null && attr3 != null && !string.IsNullOrEmpty(attr3.Value) && attr1.Value == "submit")
+                    {
+                        if (buttonPosition == i)
+                        {
+                            if (string.IsNullOrEmpty(value))
+                            {
+                                value = "Submit";
+                            }
+                            // Adds to the shared query, so repeated submits of one form pile up
+                            // button entries.
+                            query.Add(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
+                            break;
+                        }
+                        i++;
+                    }
+                }
+            }
+            SubmitToBrowser();
+        }
+
+        /// <summary>
+        /// Rebuilds a readable copy from the form tag and its fields; the closing tag is appended
+        /// since OuterHtml already holds the form's own content.
+        /// </summary>
+        public override string ToString()
+        {
+            var sb = new StringBuilder();
+            sb.AppendLine(node.OuterHtml);
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input" || htmlNode.Name == "button" || htmlNode.Name == "select" || htmlNode.Name == "textarea")
+                {
+                    sb.AppendLine(htmlNode.OuterHtml);
+                }
+            }
+            sb.AppendLine("</form>");
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Mirrors what a browser sends: text, password and hidden fields always; checkbox and
+        /// radio only when checked, defaulting to "on" without a value; image buttons as zeroed .x
+        /// and .y coordinates. An input with no type is sent as text.
+        /// </summary>
+        private NameValueCollection CreateQuery()
+        {
+            var nvc = new NameValueCollection();
+            foreach (var htmlNode in childNodes)
+            {
+                if (htmlNode.Name == "input")
+                {
+                    var attr1 = htmlNode.Attributes["type"];
+                    var attr2 = htmlNode.Attributes["value"];
+                    var attr3 = htmlNode.Attributes["name"];
+                    var value = string.Empty;
+                    if (attr2 != null)
+                    {
+                        value = WebUtility.HtmlDecode(attr2.Value);
+                    }
+                    if (attr3 != null && !string.IsNullOrEmpty(attr3.Value))
+                    {
+                        // Writes the decoded name back into the node, so later name lookups in
+                        // Mark and Submit compare against the decoded text.
+                        attr3.Value = WebUtility.HtmlDecode(attr3.Value);
+                        if (attr1 != null)
+                        {
+                            if (attr1.Value == "text" || attr1.Value == "password" || attr1.Value == "hidden")
+                            {
+                                nvc.Add(attr3.Value, value);
+                            }
+                            else if (attr1.Value == "checkbox" || attr1.Value == "radio")
+                            {
+                                var attr4 = htmlNode.Attributes["checked"];
+                                if (attr4 != null && attr2 != null)
+                                {
+                                    nvc.Add(attr3.Value, value);
+                                }
+                                else if (attr4 != null)
+                                {
+                                    nvc.Add(attr3.Value, "on");
+                                }
+                            }
+                            else if (attr1.Value == "image")
+                            {
+                                nvc.Add(attr3.Value + ".x", "0");
+                                nvc.Add(attr3.Value + ".y", "0");
+                            }
+                        }
+                        else
+                        {
+                            nvc.Add(attr3.Value, value);
+                        }
+                    }
+                }
+                else if (htmlNode.Name == "select")
+                {
+                    var attr5 = htmlNode.Attributes["name"];
+                    if (attr5 != null)
+                    {
+                        // Only the literal selected="selected" counts; a bare selected attribute
+                        // falls through to the first option with a value.
+                        var option = htmlNode.SelectSingleNode("child::option[@selected=\"selected\"]");
+                        if (option == null)
+                        {
+                            option = htmlNode.SelectSingleNode("child::option[@value]");
+                        }
+                        if (option == null)
+                        {
+                            nvc.Add(WebUtility.HtmlDecode(attr5.Value), string.Empty);
+                        }
+                        else
+                        {
+                            var optionValue = option.Attributes["value"];
+                            // Options without a value attribute send their inner text.
+                            nvc.Add(WebUtility.HtmlDecode(attr5.Value), WebUtility.HtmlDecode(optionValue != null ? optionValue.Value : option.InnerText));
+                        }
+                    }
+                }
+            }
+            return nvc;
+        }
+
+        private void SubmitToBrowser()
+        {
+            // For multipart, file inputs whose name has a query value are moved out of the query
+            // into the file list, so the value is sent as a file and not as a field.
+            if (EncodingType == WebFormEncodingType.Multipart)
+            {
+                var fileList = new List<WebFormFile>();
+                foreach (var htmlNode in childNodes)
+                {
+                    if (htmlNode.Name == "input")
+                    {
+                        var attr1 = htmlNode.Attributes["type"];
+                        var attr3 = htmlNode.Attributes["name"];
+                        if (attr1 != null && attr3 != null && !string.IsNullOrEmpty(attr3.Value) && attr1.Value == "file" && query[attr3.Value] != null)
+                        {
+                            fileList.Add(new WebFormFile(attr3.Value, query[attr3.Value]));
+                            query.Remove(attr3.Value);
+                        }
+                    }
+                }
+                // The file inputs hold no value of their own, so a caller must set query[name]
+                // before submit for a file to be sent.
+                browser.MultipartPost(Action, query, fileList);
+            }
+            else
+            {
+                browser.Navigate(Action, query, Method);
+            }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using Emgu.CV.Structure;
+using System.Runtime.InteropServices;
+
+namespace ElveDex
+{
+    public class FindableImage
+    {
+        public int width;
+        public int height;
+        public Mat target;
+        private IntPtr unmanagedPointer;
+
+
+        public FindableImage(int w, int h, byte[] d)
+        {
+            width = w;
+            height = h;
+            unmanagedPointer = Marshal.AllocHGlobal(d.Length);
+            Marshal.Copy(d, 0, unmanagedPointer, d.Length);
+            target = new Mat(new Size(width, height), Emgu.CV.CvEnum.DepthType.Cv8U, 4, unmanagedPointer, 0);
+        }
+
+        public void Dispose()
+        {
+            Marshal.FreeHGlobal(unmanagedPointer);
+        }
+    }
+
+
+    
+}
