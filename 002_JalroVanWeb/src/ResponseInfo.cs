@@ -47,7 +47,14 @@ namespace JalroVan.Web
                 Cookies = response.Cookies;
                 Headers = response.Headers;
                 IsFromCache = response.IsFromCache;
-                IsMutuallyAuthenticated = response.IsMutuallyAuthenticated;
+                try
+                {
+                    IsMutuallyAuthenticated = response.IsMutuallyAuthenticated;
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono does not implement it; left false.
+                }
                 try
                 {
                     // LastModified is left at DateTime.MinValue when the response cannot supply

@@ -9,8 +9,8 @@ using HtmlAgilityPack;
 namespace JalroVan.Web
 {
     /// <summary>
-    /// Wraps one form node and the inputs found in the elements after it. Query is built once at
-    /// construction, so later Mark calls change the node attributes but not the collected values.
+    /// Wraps one form node and the inputs found in the elements after it, up to the next form.
+    /// Query is built at construction; checkboxes and radio buttons are sent as marked at submit.
     /// </summary>
     public class WebForm
     {
@@ -26,14 +26,16 @@ namespace JalroVan.Web
             this.node = node;
             this.url = url;
             this.browser = browser;
-            // Fields are read from the form's following siblings, not its descendants, so inputs
-            // of any later form on the page are gathered too.
+            // Fields are read from the form's following siblings, not its descendants, up to the
+            // next form.
             var nodeCollection = node.SelectNodes("following-sibling::*");
             if (nodeCollection != null)
             {
                 var nodeList = new List<HtmlNode>();
                 foreach (var htmlNode in nodeCollection)
                 {
+                    if (htmlNode.Name == "form")
+                        break;
                     nodeList.AddRange(HtmlUtilities.GetChildNodes(htmlNode));
                 }
                 childNodes = nodeList;
@@ -55,22 +57,9 @@ namespace JalroVan.Web
                     if (node.Attributes["action"] != null)
                     {
                         var action = WebUtility.HtmlDecode(node.Attributes["action"].Value);
-                        // Any "//" counts as absolute, including a scheme-relative "//host/path",
-                        // which makes new Uri throw and the getter return null.
-                        if (action.Contains("//"))
-                        {
-                            return new Uri(action);
-                        }
-                        if (action.StartsWith("/", StringComparison.Ordinal))
-                        {
-                            return new Uri(url.Scheme + "://" + url.Authority + action);
-                        }
-                        // Relative action keeps the directory of the current path: for "/a/b.html"
-                        // and "c.php" this yields "/a/c.php". The query string of the page is
-                        // dropped.
-                        return
-                            new Uri(url.Scheme + "://" + url.Authority +
-                                    url.AbsolutePath.Substring(0, url.AbsolutePath.LastIndexOf('/') + 1) + action);
+                        // Resolved against the page's address as a browser does: absolute,
+                        // scheme-relative "//host/path", "/path" and relative actions alike.
+                        return new Uri(url, action);
                     }
                     // With no action attribute the browser's current Url is the target.
                     return browser.Url;
@@ -212,10 +201,11 @@ namespace JalroVan.Web
         /// <summary>
         /// Groups are counted each time the radio name changes, so a name that reappears after
         /// another group counts as a new group. Clears every button in the group, then checks the
-        /// one at the position. Always returns false, even on a match.
+        /// one at the position. Returns true when a button was checked.
         /// </summary>
         public bool MarkRadioButton(int radioButtonGroupPosition, int radioButtonPosition)
         {
+            var marked = false;
             var i = -1;
             var j = 0;
             string groupName = null;
@@ -238,6 +228,7 @@ namespace JalroVan.Web
                             if (j == radioButtonPosition)
                             {
                                 htmlNode.SetAttributeValue("checked", "checked");
+                                marked = true;
                             }
                             j++;
                         }
@@ -248,15 +239,16 @@ namespace JalroVan.Web
                     }
                 }
             }
-            return false;
+            return marked;
         }
 
         /// <summary>
         /// Type here is compared case-insensitively, unlike the other overloads. A null value
-        /// matches buttons with no value attribute. Always returns false.
+        /// matches buttons with no value attribute. Returns true when a button was checked.
         /// </summary>
         public bool MarkRadioButton(int radioButtonGroupPosition, string radioButtonValue)
         {
+            var marked = false;
             var i = -1;
             string groupName = null;
             foreach (var htmlNode in childNodes)
@@ -279,6 +271,7 @@ namespace JalroVan.Web
                             if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
                             {
                                 htmlNode.SetAttributeValue("checked", "checked");
+                                marked = true;
                             }
                         }
                         else if (i > radioButtonGroupPosition)
@@ -288,15 +281,16 @@ namespace JalroVan.Web
                     }
                 }
             }
-            return false;
+            return marked;
         }
 
         /// <summary>
         /// Affects every radio with this name anywhere in the list. A position out of range leaves
-        /// the whole group unchecked. Always returns false.
+        /// the whole group unchecked. Returns true when a button was checked.
         /// </summary>
         public bool MarkRadioButton(string radioButtonName, int radioButtonPosition)
         {
+            var marked = false;
             var j = 0;
             foreach (var htmlNode in childNodes)
             {
@@ -310,20 +304,22 @@ namespace JalroVan.Web
                         if (j == radioButtonPosition)
                         {
                             htmlNode.SetAttributeValue("checked", "checked");
+                            marked = true;
                         }
                         j++;
                     }
                 }
             }
-            return false;
+            return marked;
         }
 
         /// <summary>
         /// Clears all buttons of the name and checks each one whose value matches, so duplicates
-        /// end up checked together. Always returns false.
+        /// end up checked together. Returns true when a button was checked.
         /// </summary>
         public bool MarkRadioButton(string radioButtonName, string radioButtonValue)
         {
+            var marked = false;
             foreach (var htmlNode in childNodes)
             {
                 if (htmlNode.Name == "input")
@@ -337,11 +333,12 @@ namespace JalroVan.Web
                         if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
                         {
                             htmlNode.SetAttributeValue("checked", "checked");
+                            marked = true;
                         }
                     }
                 }
             }
-            return false;
+            return marked;
         }
 
         /// <summary>
@@ -503,9 +500,9 @@ namespace JalroVan.Web
                     var attr5 = htmlNode.Attributes["name"];
                     if (attr5 != null)
                     {
-                        // Only the literal selected="selected" counts; a bare selected attribute
-                        // falls through to the first option with a value.
-                        var option = htmlNode.SelectSingleNode("child::option[@selected=\"selected\"]");
+                        // Any selected attribute counts, a bare one too; without one the first
+                        // option with a value is sent.
+                        var option = htmlNode.SelectSingleNode("child::option[@selected]");
                         if (option == null)
                         {
                             option = htmlNode.SelectSingleNode("child::option[@value]");
@@ -528,6 +525,21 @@ namespace JalroVan.Web
 
         private void SubmitToBrowser()
         {
+            // Checkboxes and radio buttons are sent as they are marked now, the other fields as the
+            // query holds them, in page order.
+            var marked = CreateQuery();
+            var boxes = new HashSet<string>(childNodes.Where(n => n.Name == "input" &&
+                (n.GetAttributeValue("type", "") == "checkbox" || n.GetAttributeValue("type", "") == "radio")).Select(n => n.GetAttributeValue("name", "")));
+            var sent = new NameValueCollection();
+            foreach (var name in marked.AllKeys.Union(query.AllKeys))
+            {
+                foreach (var value in (boxes.Contains(name) ? marked : query).GetValues(name) ?? new string[0])
+                {
+                    sent.Add(name, value);
+                }
+            }
+            query.Clear();
+            query.Add(sent);
             // For multipart, file inputs whose name has a query value are moved out of the query
             // into the file list, so the value is sent as a file and not as a field.
             if (EncodingType == WebFormEncodingType.Multipart)

@@ -31,6 +31,12 @@ namespace JalroVan.Web
             get { return WebUtility.HtmlDecode(html); }
         }
 
+        static Webpage()
+        {
+            // A form's fields are its following siblings, as WebForm reads them.
+            HtmlNode.ElementsFlags["form"] = HtmlElementFlag.Empty | HtmlElementFlag.CanOverlap;
+        }
+
         internal Webpage(string html, HttpBrowser browser, Uri url)
         {
             this.html = html;
