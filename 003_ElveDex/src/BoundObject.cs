@@ -1,4 +1,3 @@
-using CefSharp.WinForms;
 
 namespace ElveDex
 {

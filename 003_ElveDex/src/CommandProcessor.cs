@@ -13,7 +13,6 @@ using System.Drawing.Imaging;
 
 using Emgu.CV;
 using Emgu.CV.CvEnum;
-using Emgu.CV.Structure;
 
 namespace ElveDex
 {

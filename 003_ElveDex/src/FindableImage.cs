@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 
 using Emgu.CV;
 using Emgu.CV.CvEnum;
-using Emgu.CV.Structure;
 using System.Runtime.InteropServices;
 
 namespace ElveDex
