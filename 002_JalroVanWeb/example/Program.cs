@@ -1,7 +1,8 @@
 using System;
 using JalroVan.Web;
 
-// Loads a page, prints its forms, sets name=value fields on the first form, submits it and prints the response.
+// Loads a page, prints its forms, sets name=value fields on the first form (checking a checkbox of that name,
+// choosing a radio button of that value), submits it and prints the response.
 // Usage: JalroVanWebExample.exe <url> [name=value ...]
 class Program
 {
@@ -29,8 +30,14 @@ class Program
         var first = page.Forms[0];
         for (var i = 1; i < args.Length; i++)
         {
+            // A checkbox of that name is checked and a radio button of that value chosen; any
+            // other field is set.
             var pair = args[i].Split(new[] { '=' }, 2);
-            first.Query[pair[0]] = pair.Length > 1 ? pair[1] : string.Empty;
+            var value = pair.Length > 1 ? pair[1] : string.Empty;
+            if (!first.MarkCheckBox(pair[0]) && !first.MarkRadioButton(pair[0], value))
+            {
+                first.Query[pair[0]] = value;
+            }
         }
         first.Submit();
         Console.WriteLine("{0} {1}", (int) browser.Response.StatusCode, browser.Response.StatusDescription);

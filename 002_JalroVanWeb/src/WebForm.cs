@@ -10,7 +10,8 @@ namespace JalroVan.Web
 {
     /// <summary>
     /// Wraps one form node and the inputs found in the elements after it, up to the next form.
-    /// Query is built at construction; checkboxes and radio buttons are sent as marked at submit.
+    /// Query is built at construction; checkboxes and radio groups changed by a Mark call are sent
+    /// as marked at submit.
     /// </summary>
     public class WebForm
     {
@@ -19,6 +20,8 @@ namespace JalroVan.Web
         private readonly HtmlNode node;
 
         private readonly NameValueCollection query;
+        // Names of the checkboxes and radio groups that a Mark call changed.
+        private readonly HashSet<string> markedNames = new HashSet<string>();
         private readonly Uri url;
 
         internal WebForm(HtmlNode node, HttpBrowser browser, Uri url)
@@ -162,6 +165,7 @@ namespace JalroVan.Web
                         if (j == checkBoxPosition)
                         {
                             htmlNode.SetAttributeValue("checked", "checked");
+                            markedNames.Add(htmlNode.GetAttributeValue("name", ""));
                             return true;
                         }
                         else if (j > checkBoxPosition)
@@ -191,6 +195,7 @@ namespace JalroVan.Web
                     if (attr1 != null && attr1.Value == "checkbox" && attr2 != null && attr2.Value == checkBoxName)
                     {
                         htmlNode.SetAttributeValue("checked", "checked");
+                        markedNames.Add(attr2.Value);
                         return true;
                     }
                 }
@@ -224,6 +229,7 @@ namespace JalroVan.Web
                         }
                         if (i == radioButtonGroupPosition)
                         {
+                            markedNames.Add(attr2.Value);
                             htmlNode.Attributes.Remove("checked");
                             if (j == radioButtonPosition)
                             {
@@ -267,6 +273,7 @@ namespace JalroVan.Web
                         }
                         if (i == radioButtonGroupPosition)
                         {
+                            markedNames.Add(attr2.Value);
                             htmlNode.Attributes.Remove("checked");
                             if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
                             {
@@ -300,6 +307,7 @@ namespace JalroVan.Web
                     var attr2 = htmlNode.Attributes["name"];
                     if (attr2 != null && attr1 != null && attr1.Value == "radio" && attr2.Value == radioButtonName)
                     {
+                        markedNames.Add(attr2.Value);
                         htmlNode.Attributes.Remove("checked");
                         if (j == radioButtonPosition)
                         {
@@ -329,6 +337,7 @@ namespace JalroVan.Web
                     var attr3 = htmlNode.Attributes["value"];
                     if (attr2 != null && attr1 != null && attr1.Value == "radio" && attr2.Value == radioButtonName)
                     {
+                        markedNames.Add(attr2.Value);
                         htmlNode.Attributes.Remove("checked");
                         if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
                         {
@@ -525,15 +534,13 @@ namespace JalroVan.Web
 
         private void SubmitToBrowser()
         {
-            // Checkboxes and radio buttons are sent as they are marked now, the other fields as the
-            // query holds them, in page order.
-            var marked = CreateQuery();
-            var boxes = new HashSet<string>(childNodes.Where(n => n.Name == "input" &&
-                (n.GetAttributeValue("type", "") == "checkbox" || n.GetAttributeValue("type", "") == "radio")).Select(n => n.GetAttributeValue("name", "")));
+            // Checkboxes and radio groups that a Mark call changed are sent as they are marked now,
+            // the other fields as the query holds them, in page order.
+            var current = CreateQuery();
             var sent = new NameValueCollection();
-            foreach (var name in marked.AllKeys.Union(query.AllKeys))
+            foreach (var name in current.AllKeys.Union(query.AllKeys))
             {
-                foreach (var value in (boxes.Contains(name) ? marked : query).GetValues(name) ?? new string[0])
+                foreach (var value in (markedNames.Contains(name) ? current : query).GetValues(name) ?? new string[0])
                 {
                     sent.Add(name, value);
                 }
