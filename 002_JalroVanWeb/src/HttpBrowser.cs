@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Web;
 
 namespace JalroVan.Web
 {
@@ -41,8 +42,8 @@ namespace JalroVan.Web
         }
 
         /// <summary>
-        /// Sends multipart/form-data: each field, then each file as a file part with its name and
-        /// the bytes read from its path.
+        /// Sends multipart/form-data: each field, then each file as a file part with its name, its
+        /// type by extension and the bytes read from its path.
         /// </summary>
         public ResponseInfo MultipartPost(Uri url, NameValueCollection query, List<WebFormFile> files)
         {
@@ -56,7 +57,7 @@ namespace JalroVan.Web
                 foreach (var file in files)
                 {
                     Write(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + file.Name + "\"; filename=\"" +
-                                Path.GetFileName(file.Path) + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+                                Path.GetFileName(file.Path) + "\"\r\nContent-Type: " + MimeMapping.GetMimeMapping(file.Path) + "\r\n\r\n");
                     var bytes = File.ReadAllBytes(file.Path);
                     body.Write(bytes, 0, bytes.Length);
                     Write(body, "\r\n");

@@ -133,7 +133,7 @@ public class FormTests : IDisposable
     [Fact]
     public void MultipartPostSendsTheFileWithItsBytes()
     {
-        var path = Path.GetTempFileName();
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
         File.WriteAllText(path, "file body");
         var upload = Load().Forms["upload"];
         upload.Query["title"] = "report";
@@ -143,7 +143,7 @@ public class FormTests : IDisposable
         var last = Last;
         Assert.StartsWith("POST /upload | sid=42 | multipart/form-data; boundary=", last);
         Assert.Contains("name=\"title\"\r\n\r\nreport\r\n", last);
-        Assert.Contains("name=\"doc\"; filename=\"" + Path.GetFileName(path) + "\"\r\nContent-Type: application/octet-stream\r\n\r\nfile body\r\n", last);
+        Assert.Contains("name=\"doc\"; filename=\"" + Path.GetFileName(path) + "\"\r\nContent-Type: text/plain\r\n\r\nfile body\r\n", last);
     }
 
     [Fact]
