@@ -10,7 +10,7 @@ namespace CefSharp
 {
     public static class Cef
     {
-        private static readonly CookieManager cookieManager = new CookieManager();
+        internal static readonly CookieManager Cookies = new CookieManager();
 
         public static bool IsInitialized { get; private set; }
 
@@ -25,12 +25,7 @@ namespace CefSharp
 
         public static ICookieManager GetGlobalCookieManager()
         {
-            return cookieManager;
-        }
-
-        internal static CookieManager Cookies
-        {
-            get { return cookieManager; }
+            return Cookies;
         }
     }
 
