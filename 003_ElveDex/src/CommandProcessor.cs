@@ -41,7 +41,7 @@ namespace ElveDex
                 case "get_full_browser_image":
                     try
                     {
-                        GetFullBrowserImage(c, browser);
+                        GetFullBrowserImage(c, browser).ContinueWith(t => Program.LogText("error while trying to get browser image: " + t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
                     }catch (Exception ee)
                     {
                         Program.LogText("error while trying to get browser image: " + ee.Message);
@@ -314,7 +314,7 @@ namespace ElveDex
                     tcs.TrySetResult(oldSize);
                 }
 
-            });
+            }).ContinueWith(t => tcs.TrySetException(t.Exception.InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
             return tcs.Task;
         }
 
@@ -414,9 +414,6 @@ namespace ElveDex
                     settings.LocalesDirPath = ".\\locales";
                     if (userAgent != "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.1 (KHTML, like Gecko) Chrome/21.0.1180.83 Safari/537.1")
                         settings.UserAgent = userAgent;
-                    settings.CefCommandLineArgs.Add("disable-web-security", "1");
-                    settings.CefCommandLineArgs.Add("allow-file-access-from-files", "1");
-                    settings.CefCommandLineArgs.Add("allow-file-access", "1");
                     if (flash && !String.IsNullOrEmpty(Program.PepperFlashPath))
                     {
                         settings.CefCommandLineArgs["enable-system-flash"] = "1";
@@ -438,8 +435,9 @@ namespace ElveDex
                     bb.BrowserSettings.Databases = CefState.Enabled;
                     bb.BrowserSettings.LocalStorage = CefState.Enabled;
                 }
-                catch (Exception)
+                catch (Exception ee)
                 {
+                    Program.LogText("error while starting the browser: " + ee.Message);
                 }
             }
         }

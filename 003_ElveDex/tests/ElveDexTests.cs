@@ -15,7 +15,8 @@ public class ElveDexTests : IDisposable
 {
     readonly HttpListener listener = new HttpListener();
     readonly List<string> requests = new List<string>();
-    readonly Process process;
+    readonly string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+    Process process;
     readonly string page;
 
     public ElveDexTests()
@@ -27,13 +28,7 @@ public class ElveDexTests : IDisposable
         listener.Prefixes.Add(page);
         listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElveDex.exe");
-        process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"")
-        {
-            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-        });
-        process.ErrorDataReceived += (sender, e) => { };
-        process.BeginErrorReadLine();
+        Launch();
         Send("start", "", "test agent", "false", "", "en-US", "en-US", "auto", "", "false");
         Send("navigate", "0", page);
         Assert.Equal("dom_became_ready|0", Next());
@@ -56,11 +51,31 @@ public class ElveDexTests : IDisposable
         }
     }
 
+    // Starts the program with its application-data folder, where its log goes, in config.
+    void Launch()
+    {
+        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ElveDex.exe");
+        var start = new ProcessStartInfo("mono", "\"" + exe + "\"")
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+        };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = config;
+        process = Process.Start(start);
+        process.ErrorDataReceived += (sender, e) => { };
+        process.BeginErrorReadLine();
+    }
+
+    string Log
+    {
+        get { return File.ReadAllText(Path.Combine(config, "CalveVo Studio", "tmpLog.txt")); }
+    }
+
     public void Dispose()
     {
         if (!process.HasExited)
             process.Kill();
         listener.Close();
+        Directory.Delete(config, true);
     }
 
     void Send(string name, params string[] parameters)
@@ -117,6 +132,27 @@ public class ElveDexTests : IDisposable
         Assert.Equal(300 * 201 * 4, image.Data.Length);
         Send("execute_javascript", "0", "boundObject.sendMessage('size', [document.body.scrollWidth, document.body.scrollHeight])");
         Assert.Equal("size|300|200", Next());
+    }
+
+    [Fact]
+    public void ImageOfAPageWithNoBodyFailsIntoTheLog()
+    {
+        Send("execute_javascript", "0", "document.body = null");
+        Send("get_full_browser_image", "0");
+        Send("get_cookies");
+        Assert.StartsWith("cookies_received|", Next());
+        Assert.Contains("error while trying to get browser image", Log);
+    }
+
+    [Fact]
+    public void FailedStartIsLogged()
+    {
+        process.Kill();
+        Launch();
+        Send("start", "", "test agent", "not a flag", "", "en-US", "en-US", "auto", "", "false");
+        Send("get_cookies");
+        Assert.Equal("cookies_received|", Next());
+        Assert.Contains("error while starting the browser", Log);
     }
 
     [Fact]
