@@ -23,6 +23,7 @@ namespace JalroVan.Web
         // Names of the checkboxes and radio groups that a Mark call changed.
         private readonly HashSet<string> markedNames = new HashSet<string>();
         private readonly Uri url;
+        private static readonly string[] NotSentAsText = { "checkbox", "radio", "image", "submit", "reset", "button", "file" };
 
         internal WebForm(HtmlNode node, HttpBrowser browser, Uri url)
         {
@@ -30,14 +31,14 @@ namespace JalroVan.Web
             this.url = url;
             this.browser = browser;
             // Fields are read from the form's following siblings, not its descendants, up to the
-            // next form.
+            // next form or the element holding it.
             var nodeCollection = node.SelectNodes("following-sibling::*");
             if (nodeCollection != null)
             {
                 var nodeList = new List<HtmlNode>();
                 foreach (var htmlNode in nodeCollection)
                 {
-                    if (htmlNode.Name == "form")
+                    if (htmlNode.Name == "form" || htmlNode.SelectSingleNode(".//form") != null)
                         break;
                     nodeList.AddRange(HtmlUtilities.GetChildNodes(htmlNode));
                 }
@@ -384,7 +385,7 @@ namespace JalroVan.Web
                         {
                             value = "Submit";
                         }
-                        query.Add(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
+                        query.Set(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
                     }
                 }
             }
@@ -418,9 +419,8 @@ namespace JalroVan.Web
                             {
                                 value = "Submit";
                             }
-                            // Adds to the shared query, so repeated submits of one form pile up
-                            // button entries.
-                            query.Add(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
+                            // Set in the shared query, so a repeated submit sends the button once.
+                            query.Set(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
                             break;
                         }
                         i++;
@@ -450,9 +450,10 @@ namespace JalroVan.Web
         }
 
         /// <summary>
-        /// Mirrors what a browser sends: text, password and hidden fields always; checkbox and
-        /// radio only when checked, defaulting to "on" without a value; image buttons as zeroed .x
-        /// and .y coordinates. An input with no type is sent as text.
+        /// Mirrors what a browser sends: text-like fields (any type but the buttons, file, checkbox
+        /// and radio, in any case) and textareas always; checkbox and radio only when checked,
+        /// defaulting to "on" without a value; image buttons as zeroed .x and .y coordinates. An
+        /// input with no type is sent as text.
         /// </summary>
         private NameValueCollection CreateQuery()
         {
@@ -476,7 +477,10 @@ namespace JalroVan.Web
                         attr3.Value = WebUtility.HtmlDecode(attr3.Value);
                         if (attr1 != null)
                         {
-                            if (attr1.Value == "text" || attr1.Value == "password" || attr1.Value == "hidden")
+                            // Lower-cased and written back like the name, so Mark and Submit find
+                            // the type too.
+                            attr1.Value = attr1.Value.ToLowerInvariant();
+                            if (!NotSentAsText.Contains(attr1.Value))
                             {
                                 nvc.Add(attr3.Value, value);
                             }
@@ -503,6 +507,10 @@ namespace JalroVan.Web
                             nvc.Add(attr3.Value, value);
                         }
                     }
+                }
+                else if (htmlNode.Name == "textarea" && htmlNode.Attributes["name"] != null)
+                {
+                    nvc.Add(WebUtility.HtmlDecode(htmlNode.Attributes["name"].Value), WebUtility.HtmlDecode(htmlNode.InnerText));
                 }
                 else if (htmlNode.Name == "select")
                 {

@@ -18,8 +18,8 @@ public class FormTests : IDisposable
 <select name=""lang""><option value=""en"">English</option><option selected>fr</option></select>
 <input type=""submit"" name=""go"" value=""Login""><input type=""submit"" name=""cancel"" value=""Cancel"">
 </form></div>
-<form name=""search"" action=""//127.0.0.1:{0}/search?x=1""><input name=""q""></form>
-<form id=""upload"" method=""post"" enctype=""multipart/form-data"" action=""upload""><input type=""file"" name=""doc""><input name=""title""></form>
+<form name=""search"" action=""//127.0.0.1:{0}/search?x=1""><input name=""q""><input type=""EMAIL"" name=""mail"" value=""a@b""><textarea name=""note"">x &amp; y</textarea></form>
+<div><form id=""upload"" method=""post"" enctype=""multipart/form-data"" action=""upload""><input type=""file"" name=""doc""><input name=""title""></form></div>
 </body></html>";
 
     readonly HttpListener listener = new HttpListener();
@@ -85,6 +85,7 @@ public class FormTests : IDisposable
         Assert.Equal("a&b", forms[0].Query["token"]);
         Assert.Null(forms[0].Query["q"]);
         Assert.Equal("fr", forms[0].Query["lang"]);
+        Assert.Equal(new[] { "q", "mail", "note" }, forms[1].Query.AllKeys);
         Assert.Equal(new[] { "title" }, forms[2].Query.AllKeys);
     }
 
@@ -103,7 +104,7 @@ public class FormTests : IDisposable
         var search = Load().Forms["search"];
         search.Query["q"] = "a b&c";
         search.Submit();
-        Assert.StartsWith("GET /search?q=a+b%26c | sid=42", Last);
+        Assert.StartsWith("GET /search?q=a+b%26c&mail=a%40b&note=x+%26+y | sid=42", Last);
         Assert.Contains("done", browser.Response.Page.Html);
         Assert.Equal(HttpStatusCode.OK, browser.Response.StatusCode);
     }
