@@ -7,8 +7,8 @@ namespace DatabaseCommands
     public partial class DatabaseConnectionWindow : Window
     {
         /// <summary>
-        /// Values are joined as typed, with no escaping, so a ';' or '=' in any field changes the
-        /// parsed keys. pooling=false makes Close end the server session.
+        /// Values are quoted where needed, so a ';' or '=' in a field stays in its value.
+        /// pooling=false makes Close end the server session.
         /// </summary>
         public String sqlConnectionString
         {
@@ -16,12 +16,15 @@ namespace DatabaseCommands
             {
                 // Port is not checked to be numeric; a bad value fails only when the connection is
                 // opened.
-                return "server=" + txtServer.Text + ";" +
-                       "uid=" + txtUser.Text + "; " +
-                       "pwd=" + txtPassword.Password + "; " +
-                       "database=" + txtDatabase.Text + "; " +
-                       "port=" + txtPort.Text + "; " +
-                       "pooling=false";
+                return new System.Data.Common.DbConnectionStringBuilder
+                {
+                    { "server", txtServer.Text },
+                    { "uid", txtUser.Text },
+                    { "pwd", txtPassword.Password },
+                    { "database", txtDatabase.Text },
+                    { "port", txtPort.Text },
+                    { "pooling", "false" }
+                }.ConnectionString;
             }
         }
 

@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace ElveDex
 {
-    public class FindableImage
+    public class FindableImage : IDisposable
     {
         public int width;
         public int height;
@@ -27,6 +27,7 @@ namespace ElveDex
 
         public void Dispose()
         {
+            target.Dispose();
             Marshal.FreeHGlobal(unmanagedPointer);
         }
     }

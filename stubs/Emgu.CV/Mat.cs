@@ -1,5 +1,5 @@
 // Stand-in for Emgu.CV, which no registry serves here: the Mat constructor and DepthType that
-// FindableImage uses. It does no image processing.
+// FindableImage uses, and Dispose. It does no image processing.
 using System;
 using System.Drawing;
 
@@ -10,9 +10,13 @@ namespace Emgu.CV.CvEnum
 
 namespace Emgu.CV
 {
-    public class Mat
+    public class Mat : IDisposable
     {
         public Mat(Size size, CvEnum.DepthType depthType, int channels, IntPtr data, int step)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
