@@ -15,7 +15,7 @@ namespace DatabaseCommands
             var assembly = Assembly.GetExecutingAssembly();
             // The embedded resource name must match exactly, including case; if the stream is null
             // the XML reader fails and the window cannot be built.
-            using (Stream s = assembly.GetManifestResourceStream("DatabaseCommands.resources.SQL.xhsd"))
+            using (Stream s = assembly.GetManifestResourceStream("DatabaseCommands.resources.SQL.xshd"))
             {
                 using (XmlTextReader reader = new XmlTextReader(s))
                 {
