@@ -160,8 +160,8 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    if (attr1 != null && attr1.Value == "checkbox")
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    if (typeAttribute != null && typeAttribute.Value == "checkbox")
                     {
                         if (j == checkBoxPosition)
                         {
@@ -191,12 +191,12 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["name"];
-                    if (attr1 != null && attr1.Value == "checkbox" && attr2 != null && attr2.Value == checkBoxName)
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var nameAttribute = htmlNode.Attributes["name"];
+                    if (typeAttribute != null && typeAttribute.Value == "checkbox" && nameAttribute != null && nameAttribute.Value == checkBoxName)
                     {
                         htmlNode.SetAttributeValue("checked", "checked");
-                        markedNames.Add(attr2.Value);
+                        markedNames.Add(nameAttribute.Value);
                         return true;
                     }
                 }
@@ -219,18 +219,18 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["name"];
-                    if (attr2 != null && attr1 != null && attr1.Value == "radio")
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var nameAttribute = htmlNode.Attributes["name"];
+                    if (nameAttribute != null && typeAttribute != null && typeAttribute.Value == "radio")
                     {
-                        if (groupName != attr2.Value)
+                        if (groupName != nameAttribute.Value)
                         {
                             i++;
-                            groupName = attr2.Value;
+                            groupName = nameAttribute.Value;
                         }
                         if (i == radioButtonGroupPosition)
                         {
-                            markedNames.Add(attr2.Value);
+                            markedNames.Add(nameAttribute.Value);
                             htmlNode.Attributes.Remove("checked");
                             if (j == radioButtonPosition)
                             {
@@ -262,21 +262,21 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["name"];
-                    var attr3 = htmlNode.Attributes["value"];
-                    if (attr2 != null && attr1 != null && attr1.Value.Equals("radio", StringComparison.OrdinalIgnoreCase))
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var nameAttribute = htmlNode.Attributes["name"];
+                    var valueAttribute = htmlNode.Attributes["value"];
+                    if (nameAttribute != null && typeAttribute != null && typeAttribute.Value.Equals("radio", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (groupName != attr2.Value)
+                        if (groupName != nameAttribute.Value)
                         {
                             i++;
-                            groupName = attr2.Value;
+                            groupName = nameAttribute.Value;
                         }
                         if (i == radioButtonGroupPosition)
                         {
-                            markedNames.Add(attr2.Value);
+                            markedNames.Add(nameAttribute.Value);
                             htmlNode.Attributes.Remove("checked");
-                            if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
+                            if ((valueAttribute == null && radioButtonValue == null) || (valueAttribute != null && valueAttribute.Value == radioButtonValue))
                             {
                                 htmlNode.SetAttributeValue("checked", "checked");
                                 marked = true;
@@ -304,11 +304,11 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["name"];
-                    if (attr2 != null && attr1 != null && attr1.Value == "radio" && attr2.Value == radioButtonName)
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var nameAttribute = htmlNode.Attributes["name"];
+                    if (nameAttribute != null && typeAttribute != null && typeAttribute.Value == "radio" && nameAttribute.Value == radioButtonName)
                     {
-                        markedNames.Add(attr2.Value);
+                        markedNames.Add(nameAttribute.Value);
                         htmlNode.Attributes.Remove("checked");
                         if (j == radioButtonPosition)
                         {
@@ -333,14 +333,14 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["name"];
-                    var attr3 = htmlNode.Attributes["value"];
-                    if (attr2 != null && attr1 != null && attr1.Value == "radio" && attr2.Value == radioButtonName)
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var nameAttribute = htmlNode.Attributes["name"];
+                    var valueAttribute = htmlNode.Attributes["value"];
+                    if (nameAttribute != null && typeAttribute != null && typeAttribute.Value == "radio" && nameAttribute.Value == radioButtonName)
                     {
-                        markedNames.Add(attr2.Value);
+                        markedNames.Add(nameAttribute.Value);
                         htmlNode.Attributes.Remove("checked");
-                        if ((attr3 == null && radioButtonValue == null) || (attr3 != null && attr3.Value == radioButtonValue))
+                        if ((valueAttribute == null && radioButtonValue == null) || (valueAttribute != null && valueAttribute.Value == radioButtonValue))
                         {
                             htmlNode.SetAttributeValue("checked", "checked");
                             marked = true;
@@ -369,15 +369,15 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["value"];
-                    var attr3 = htmlNode.Attributes["name"];
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var valueAttribute = htmlNode.Attributes["value"];
+                    var nameAttribute = htmlNode.Attributes["name"];
                     var value = string.Empty;
-                    if (attr2 != null)
+                    if (valueAttribute != null)
                     {
-                        value = attr2.Value;
+                        value = valueAttribute.Value;
                     }
-                    if (attr1 != null && attr3 != null && !string.IsNullOrEmpty(attr3.Value) && attr1.Value == "submit" && value == buttonName)
+                    if (typeAttribute != null && nameAttribute != null && !string.IsNullOrEmpty(nameAttribute.Value) && typeAttribute.Value == "submit" && value == buttonName)
                     {
                         // Only reached when buttonName is empty; a button with no value is then
                         // sent as "Submit".
@@ -385,7 +385,7 @@ namespace JalroVan.Web
                         {
                             value = "Submit";
                         }
-                        query.Set(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
+                        query.Set(WebUtility.HtmlDecode(nameAttribute.Value), WebUtility.HtmlDecode(value));
                     }
                 }
             }
@@ -403,15 +403,15 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["value"];
-                    var attr3 = htmlNode.Attributes["name"];
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var valueAttribute = htmlNode.Attributes["value"];
+                    var nameAttribute = htmlNode.Attributes["name"];
                     var value = string.Empty;
-                    if (attr2 != null)
+                    if (valueAttribute != null)
                     {
-                        value = attr2.Value;
+                        value = valueAttribute.Value;
                     }
-                    if (attr1 != null && attr3 != null && !string.IsNullOrEmpty(attr3.Value) && attr1.Value == "submit")
+                    if (typeAttribute != null && nameAttribute != null && !string.IsNullOrEmpty(nameAttribute.Value) && typeAttribute.Value == "submit")
                     {
                         if (buttonPosition == i)
                         {
@@ -420,7 +420,7 @@ namespace JalroVan.Web
                                 value = "Submit";
                             }
                             // Set in the shared query, so a repeated submit sends the button once.
-                            query.Set(WebUtility.HtmlDecode(attr3.Value), WebUtility.HtmlDecode(value));
+                            query.Set(WebUtility.HtmlDecode(nameAttribute.Value), WebUtility.HtmlDecode(value));
                             break;
                         }
                         i++;
@@ -462,49 +462,49 @@ namespace JalroVan.Web
             {
                 if (htmlNode.Name == "input")
                 {
-                    var attr1 = htmlNode.Attributes["type"];
-                    var attr2 = htmlNode.Attributes["value"];
-                    var attr3 = htmlNode.Attributes["name"];
+                    var typeAttribute = htmlNode.Attributes["type"];
+                    var valueAttribute = htmlNode.Attributes["value"];
+                    var nameAttribute = htmlNode.Attributes["name"];
                     var value = string.Empty;
-                    if (attr2 != null)
+                    if (valueAttribute != null)
                     {
-                        value = WebUtility.HtmlDecode(attr2.Value);
+                        value = WebUtility.HtmlDecode(valueAttribute.Value);
                     }
-                    if (attr3 != null && !string.IsNullOrEmpty(attr3.Value))
+                    if (nameAttribute != null && !string.IsNullOrEmpty(nameAttribute.Value))
                     {
                         // Writes the decoded name back into the node, so later name lookups in
                         // Mark and Submit compare against the decoded text.
-                        attr3.Value = WebUtility.HtmlDecode(attr3.Value);
-                        if (attr1 != null)
+                        nameAttribute.Value = WebUtility.HtmlDecode(nameAttribute.Value);
+                        if (typeAttribute != null)
                         {
                             // Lower-cased and written back like the name, so Mark and Submit find
                             // the type too.
-                            attr1.Value = attr1.Value.ToLowerInvariant();
-                            if (!NotSentAsText.Contains(attr1.Value))
+                            typeAttribute.Value = typeAttribute.Value.ToLowerInvariant();
+                            if (!NotSentAsText.Contains(typeAttribute.Value))
                             {
-                                nvc.Add(attr3.Value, value);
+                                nvc.Add(nameAttribute.Value, value);
                             }
-                            else if (attr1.Value == "checkbox" || attr1.Value == "radio")
+                            else if (typeAttribute.Value == "checkbox" || typeAttribute.Value == "radio")
                             {
-                                var attr4 = htmlNode.Attributes["checked"];
-                                if (attr4 != null && attr2 != null)
+                                var checkedAttribute = htmlNode.Attributes["checked"];
+                                if (checkedAttribute != null && valueAttribute != null)
                                 {
-                                    nvc.Add(attr3.Value, value);
+                                    nvc.Add(nameAttribute.Value, value);
                                 }
-                                else if (attr4 != null)
+                                else if (checkedAttribute != null)
                                 {
-                                    nvc.Add(attr3.Value, "on");
+                                    nvc.Add(nameAttribute.Value, "on");
                                 }
                             }
-                            else if (attr1.Value == "image")
+                            else if (typeAttribute.Value == "image")
                             {
-                                nvc.Add(attr3.Value + ".x", "0");
-                                nvc.Add(attr3.Value + ".y", "0");
+                                nvc.Add(nameAttribute.Value + ".x", "0");
+                                nvc.Add(nameAttribute.Value + ".y", "0");
                             }
                         }
                         else
                         {
-                            nvc.Add(attr3.Value, value);
+                            nvc.Add(nameAttribute.Value, value);
                         }
                     }
                 }
@@ -514,8 +514,8 @@ namespace JalroVan.Web
                 }
                 else if (htmlNode.Name == "select")
                 {
-                    var attr5 = htmlNode.Attributes["name"];
-                    if (attr5 != null)
+                    var nameAttribute = htmlNode.Attributes["name"];
+                    if (nameAttribute != null)
                     {
                         // Any selected attribute counts, a bare one too; without one the first
                         // option with a value is sent.
@@ -526,13 +526,13 @@ namespace JalroVan.Web
                         }
                         if (option == null)
                         {
-                            nvc.Add(WebUtility.HtmlDecode(attr5.Value), string.Empty);
+                            nvc.Add(WebUtility.HtmlDecode(nameAttribute.Value), string.Empty);
                         }
                         else
                         {
                             var optionValue = option.Attributes["value"];
                             // Options without a value attribute send their inner text.
-                            nvc.Add(WebUtility.HtmlDecode(attr5.Value), WebUtility.HtmlDecode(optionValue != null ? optionValue.Value : option.InnerText));
+                            nvc.Add(WebUtility.HtmlDecode(nameAttribute.Value), WebUtility.HtmlDecode(optionValue != null ? optionValue.Value : option.InnerText));
                         }
                     }
                 }
@@ -564,12 +564,12 @@ namespace JalroVan.Web
                 {
                     if (htmlNode.Name == "input")
                     {
-                        var attr1 = htmlNode.Attributes["type"];
-                        var attr3 = htmlNode.Attributes["name"];
-                        if (attr1 != null && attr3 != null && !string.IsNullOrEmpty(attr3.Value) && attr1.Value == "file" && query[attr3.Value] != null)
+                        var typeAttribute = htmlNode.Attributes["type"];
+                        var nameAttribute = htmlNode.Attributes["name"];
+                        if (typeAttribute != null && nameAttribute != null && !string.IsNullOrEmpty(nameAttribute.Value) && typeAttribute.Value == "file" && query[nameAttribute.Value] != null)
                         {
-                            fileList.Add(new WebFormFile(attr3.Value, query[attr3.Value]));
-                            query.Remove(attr3.Value);
+                            fileList.Add(new WebFormFile(nameAttribute.Value, query[nameAttribute.Value]));
+                            query.Remove(nameAttribute.Value);
                         }
                     }
                 }
