@@ -3,16 +3,16 @@ namespace ElveDex
 {
     class BoundObject
     {
-        private ChromiumWebBrowser dd;
+        private ChromiumWebBrowser browser;
         public ChromiumWebBrowser MyBrowser
         {
             get
             {
-                return dd;
+                return browser;
             }
             set
             {
-                dd = value;
+                browser = value;
             }
         }
 
@@ -32,7 +32,7 @@ namespace ElveDex
 
         public void SendMessage(string name, object[] args)
         {
-            Program.AddCommand(name.ToString(), args);
+            Program.AddCommand(name, args);
         }
 
         /// <summary>
@@ -52,12 +52,12 @@ namespace ElveDex
         /// Stores the page element behind the upload dialog; the browser's dialog handler must be a
         /// FileDialogHandler.
         /// </summary>
-        public void SetElementInfo(object elmenentInfo)
+        public void SetElementInfo(object elementInfo)
         {
             FileDialogHandler dialog = MyBrowser.DialogHandler as FileDialogHandler;
 
-            dialog.ElementInfo = elmenentInfo;
-            dialog.RecibedJs = true;
+            dialog.ElementInfo = elementInfo;
+            dialog.ReceivedJs = true;
         }
     }
 }

@@ -242,7 +242,7 @@ namespace ElveDex
                     {
                         WaitForPageLoaded(browser);
                         checkIfHasToResetSize(c.Parameters[1], browser);
-                        ExecuteJSWithREsult(browser, c.Parameters[1]);
+                        ExecuteJSWithResult(browser, c.Parameters[1]);
                     }
                     break;
                 case "kill":
@@ -254,12 +254,11 @@ namespace ElveDex
             }
         }
 
-        public static JavascriptResponse ExecuteJSWithREsult(ChromiumWebBrowser browser, string script)
+        public static JavascriptResponse ExecuteJSWithResult(ChromiumWebBrowser browser, string script)
         {
             if (browser != null && evaluateJS != null)
             {
-                JavascriptResponse res = evaluateJS(browser, script);
-                return res;
+                return evaluateJS(browser, script);
             }
             return null;
         }
@@ -279,7 +278,7 @@ namespace ElveDex
                 browser.Size = browser.oldSize;
                 if (browser.OldScrollX >= 0 && browser.OldScrollY >= 0)
                 {
-                    ExecuteJSWithREsult(browser, "window.scroll(" + browser.OldScrollX + ", " + browser.OldScrollY + ");");
+                    ExecuteJSWithResult(browser, "window.scroll(" + browser.OldScrollX + ", " + browser.OldScrollY + ");");
                 }
                 browser.RenderingPaused = false;
                 browser.SaveRender = false;
@@ -341,9 +340,9 @@ namespace ElveDex
             }
 
             Thread.Sleep(1000);
-            byte[] rastert = (byte[])browser.LastRender.Clone();
+            byte[] raster = (byte[])browser.LastRender.Clone();
 
-            Program.AddBrowserDataCommand("image_received", browser, rastert, browser.LastRenderSize.Width, browser.LastRenderSize.Height);
+            Program.AddBrowserDataCommand("image_received", browser, raster, browser.LastRenderSize.Width, browser.LastRenderSize.Height);
 
             if (!browser.FindingImage)
                 browser.ResetBrowserHeight();
@@ -352,8 +351,7 @@ namespace ElveDex
         private static void WaitForPageLoaded(ChromiumWebBrowser browser)
         {
             int i = 0;
-            int sTimeout = Program._watchTimeout;
-            while (browser != null && browser.IsLoading && i < sTimeout)
+            while (browser != null && browser.IsLoading && i < Program._watchTimeout)
             {
                 Thread.Sleep(100);
                 i++;
@@ -426,14 +424,14 @@ namespace ElveDex
 
                     CefSharpSettings.WcfEnabled = true;
                     Cef.Initialize(settings, true, true);
-                    ChromiumWebBrowser bb = Program.CreateNewBrowser();
-                    while (!bb.IsBrowserInitialized)
+                    ChromiumWebBrowser browser = Program.CreateNewBrowser();
+                    while (!browser.IsBrowserInitialized)
                     {
                         Thread.Sleep(100);
                     }
-                    bb.AllowFlash = flash;
-                    bb.BrowserSettings.Databases = CefState.Enabled;
-                    bb.BrowserSettings.LocalStorage = CefState.Enabled;
+                    browser.AllowFlash = flash;
+                    browser.BrowserSettings.Databases = CefState.Enabled;
+                    browser.BrowserSettings.LocalStorage = CefState.Enabled;
                 }
                 catch (Exception ee)
                 {
@@ -498,7 +496,7 @@ namespace ElveDex
         {
             lock (_mutex)
             {
-                String sep = String.Format("{0}", String.Concat(Enumerable.Repeat("*", 10)));
+                String sep = String.Concat(Enumerable.Repeat("*", 10));
                 String final = String.Format("\n{0}\n{1:hhmmssfff} {2}\n{3}\n", sep, DateTime.Now, msg, sep);
                 String tmpLogName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CalveVo Studio", "tmpLog.txt");
                 File.AppendAllText(tmpLogName, final);

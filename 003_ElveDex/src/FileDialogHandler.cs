@@ -17,13 +17,13 @@ namespace ElveDex
         }
 
         public object ElementInfo { get; set; }
-        public bool RecibedJs { get; set; }
+        public bool ReceivedJs { get; set; }
 
         public bool OnFileDialog(IWebBrowser browserControl, string title, IFileDialogCallback callback)
         {
             browser.FileResponseEvent.WaitOne();
             callback.Continue(new List<string> { browser.FileResponse });
-            RecibedJs = false;
+            ReceivedJs = false;
             return true;
         }
     }
