@@ -16,12 +16,12 @@ namespace ElveDex
         private IntPtr unmanagedPointer;
 
 
-        public FindableImage(int w, int h, byte[] d)
+        public FindableImage(int w, int h, byte[] pixels)
         {
             width = w;
             height = h;
-            unmanagedPointer = Marshal.AllocHGlobal(d.Length);
-            Marshal.Copy(d, 0, unmanagedPointer, d.Length);
+            unmanagedPointer = Marshal.AllocHGlobal(pixels.Length);
+            Marshal.Copy(pixels, 0, unmanagedPointer, pixels.Length);
             target = new Mat(new Size(width, height), Emgu.CV.CvEnum.DepthType.Cv8U, 4, unmanagedPointer, 0);
         }
 
